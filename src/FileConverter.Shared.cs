@@ -2,6 +2,18 @@ using System.Collections.Generic;
 
 namespace PublisherToPDF;
 
+/// <summary>The Office formats a run converts; a file's own format is one of them.</summary>
+[System.Flags]
+internal enum OfficeFormats
+{
+    None       = 0,
+    Publisher  = 1,
+    Word       = 2,
+    Excel      = 4,
+    PowerPoint = 8,
+    All        = Publisher | Word | Excel | PowerPoint
+}
+
 /// <summary>What to convert on this run, and how.</summary>
 internal record Options(
     string Source,

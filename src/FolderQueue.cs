@@ -17,15 +17,19 @@ internal static class FolderQueue
         }
         catch (JsonException ex) { throw new IOException("The saved folder list is unreadable. Open Folder list to recreate it.", ex); }
     }
-    public static void Save(FolderQueueSettings settings, string path = null)
+    public static void Save(FolderQueueSettings settings, string path = null) => Write(path ?? SettingsPath, JsonSerializer.Serialize(settings));
+    /// <summary>
+    /// Writes the text to the file in the way the folder list is saved; the review records are
+    /// stored the same way.
+    /// </summary>
+    public static void Write(string file, string text)
     {
-        var file = path ?? SettingsPath;
         Directory.CreateDirectory(Path.GetDirectoryName(file)!);
         var tmp = file + "." + Guid.NewGuid().ToString("N") + ".tmp";
         // The list is written to a uniquely named temporary file and then moved over the target,
         // so a failed write leaves the old list in place. The finally block removes the temporary
         // file if the move never happened.
-        try { File.WriteAllText(tmp, JsonSerializer.Serialize(settings)); File.Move(tmp, file, true); }
+        try { File.WriteAllText(tmp, text); File.Move(tmp, file, true); }
         finally { if (File.Exists(tmp)) File.Delete(tmp); }
     }
     public static bool Inside(string child, string parent)

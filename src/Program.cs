@@ -15,7 +15,7 @@ static class Program
         if (args.Length > 0 && args[0] == "--apply-update") { UpdateInstaller.Apply(args, false); return; }
         // Blocks on the async check because Main is synchronous. Either way a result file is
         // written, and a failure also sets exit code 1 so a calling script can detect it.
-        if (args.Contains("--verify-update")) { try { var m = Updates.Check("https://updates.example/downloads/publisher-to-pdf/latest.json", null, null).GetAwaiter().GetResult(); File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "update-verification.txt"), "PASS Live HTTPS manifest signature verified: " + m.Version); } catch (Exception e) { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "update-verification.txt"), "FAILED " + e.Message); Environment.ExitCode = 1; } return; }
+        if (args.Contains("--verify-update")) { try { var m = Updates.Check(Updates.DefaultAddress, null, null).GetAwaiter().GetResult(); File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "update-verification.txt"), "PASS Live HTTPS manifest signature verified: " + m.Version); } catch (Exception e) { File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "update-verification.txt"), "FAILED " + e.Message); Environment.ExitCode = 1; } return; }
         if (args.Contains("--notification-test")) { NotificationTests.Run(); return; }
         if (args.Contains("--self-test")) { SelfTest.Run(args.Contains("--publisher-test"), args.Contains("--office-test")); return; }
         if (args.Contains("--ui-test"))

@@ -4,7 +4,7 @@ using System.Windows.Forms;
 
 namespace PublisherToPDF
 {
-    internal sealed class ReadableCheckBox : CheckBox
+    internal sealed partial class ReadableCheckBox : CheckBox
     {
         protected override void OnEnabledChanged(EventArgs e)
         {

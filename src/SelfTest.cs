@@ -327,10 +327,9 @@ internal static class SelfTest
         File.WriteAllText(target, "prior downloaded file");
         try
         {
-            // "with { }" copies the manifest, so changing Sha256 leaves the shared signed manifest
-            // intact. The copy is re-signed, so only the checksum check can reject it.
-            var badChecksum = signed with { };
-            badChecksum.Sha256 = new string('0', 64);
+            // "with { Sha256 = … }" makes a copy with the checksum changed, so the shared signed
+            // manifest stays intact. The copy is re-signed, so only the checksum check can reject it.
+            var badChecksum = signed with { Sha256 = new string('0', 64) };
             Updates.Download(Sign(badChecksum), target, default, fileHttp, publicKey).GetAwaiter().GetResult();
             throw new Exception("Checksum mismatch accepted");
         }
@@ -349,7 +348,7 @@ internal static class SelfTest
     /// <summary>
     /// The handler answers every request with 200 and the same bytes, whatever the URL or method.
     /// </summary>
-    private sealed class FakeHttp : HttpMessageHandler
+    internal sealed class FakeHttp : HttpMessageHandler
     {
         private readonly byte[] content;
         public FakeHttp(byte[] content) => this.content = content;
