@@ -12,7 +12,7 @@ sealed class DeleteConfirmationDialog : Form
     public DeleteConfirmationDialog(int count)
     {
         Icon = Branding.LoadIcon(); Text = "Delete originals — Office to PDF";
-        ClientSize = new Size(520, 210); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
+        ClientSize = new Size(520, 170); FormBorderStyle = FormBorderStyle.FixedDialog; MaximizeBox = false; MinimizeBox = false; StartPosition = FormStartPosition.CenterParent;
         var layout = new TableLayoutPanel { Dock = DockStyle.Fill, Padding = new Padding(15), ColumnCount = 1, RowCount = 3 };
         layout.Controls.Add(new Label { AutoSize = true, MaximumSize = new Size(480, 0), Margin = new Padding(0, 0, 0, 12), Text = $"{count} original file(s) will be permanently deleted after their PDFs are moved. This cannot be undone.\r\nType DELETE to confirm." }, 0, 0);
         ConfirmationText = new TextBox { Width = 200, ForeColor = Color.Firebrick, Font = new Font(Font, FontStyle.Bold) };

@@ -51,7 +51,7 @@ internal static class Conversion
                 if (skipExisting && File.Exists(job.Destination)) { totals.Skipped++; log($"SKIPPED {job.Source}"); continue; }
                 if (batchSize > 0 && exported > 0 && exported % batchSize == 0)
                 {
-                    pause?.Invoke($"{exported} files converted. Continue with the next {batchSize}?");
+                    pause?.Invoke($"The run paused after {exported} files. Continue with the next {batchSize}?");
                     if (token.IsCancellationRequested) break;
                 }
                 string folder = Path.GetDirectoryName(Path.GetFullPath(job.Destination))!;

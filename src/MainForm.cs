@@ -71,15 +71,15 @@ sealed class MainForm : Form
         Add(Caption("Excluded folders\r\n(one per line)"), 0, 5); Add(excluded, 1, 5, 2);
         Add(Caption("Pauses"), 0, 6); Add(Flow(Caption("Pause after"), batchSize, Caption("files (0: never)    Minimum free space"), minimumSpace, Caption("MB")), 1, 6, 2);
         options.AddRange([.. formats, recursive, preserve, skip, useList, folderListButton, excluded, batchSize, minimumSpace]);
-        var review = Push("Review & Finish…"); var failed = Push("Failed files…");
+        var review = Push("Review && Finish…"); var failed = Push("Failed files…");
         review.Click += (_, _) => { using var dialog = new FinishDialog(); dialog.ShowDialog(this); };
         failed.Click += (_, _) => ShowFailures();
         start.Click += (_, _) => Start();
         cancel.Click += (_, _) => { cancellation?.Cancel(); cancel.Enabled = false; };
         cancel.Enabled = false;
-        Add(Flow(start, cancel, review, failed), 0, 7, 3);
+        Add(Flow(start, cancel, review, failed, counts), 0, 7, 3);
         options.AddRange([start, review, failed]);
-        Add(progress, 0, 8, 2); Add(counts, 2, 8);
+        Add(progress, 0, 8, 3);
         Add(logBox, 0, 9, 3);
         page.Controls.Add(layout);
         return page;
@@ -92,7 +92,7 @@ sealed class MainForm : Form
         var use = Page("How to use");
         use.Controls.Add(new TextBox { Dock = DockStyle.Fill, Multiline = true, ReadOnly = true, ScrollBars = ScrollBars.Vertical, BackColor = Field, ForeColor = Fore, Text =
             "1. Choose the source folder that holds the Office files, and the PDF folder the PDFs go to.\r\n" +
-            "   For one folder per employee, tick Use folder list and fill it under Folder list….\r\n" +
+            "   For one folder per employee, tick Use folder list and fill in the list under Folder list…\r\n" +
             "2. Tick the formats to convert, and the folders to leave out, one per line.\r\n" +
             "3. Start. Cancel finishes the file in hand and stops. With Skip existing PDFs ticked, a new start goes on where the last run stopped.\r\n" +
             "4. Failed files… lists the files the last run could not convert, with the reason.\r\n" +
@@ -119,8 +119,8 @@ sealed class MainForm : Form
         };
         check.Click += async (_, _) => await CheckForUpdates(false);
         var lines = new FlowLayoutPanel { Dock = DockStyle.Fill, FlowDirection = FlowDirection.TopDown, Padding = new Padding(15), WrapContents = false };
-        address.Width = 700;
-        lines.Controls.AddRange([Caption("Installed version: " + Branding.Version), Caption("Update address"), Flow(address, save), check, updateStatus]);
+        address.Dock = DockStyle.None; address.Width = 700;
+        lines.Controls.AddRange([Caption("Installed version: " + Branding.Version), Caption("Update address"), address, save, check, updateStatus]);
         page.Controls.Add(lines);
         return page;
     }

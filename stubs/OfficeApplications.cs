@@ -30,7 +30,7 @@ internal sealed class WordDocument(string? source)
 {
     public WordRange Content { get; } = new();
     public void ExportAsFixedFormat(string OutputFileName, int ExportFormat) => LibreOffice.Convert(source!, OutputFileName);
-    public void SaveAs2(string FileName, int FileFormat) => LibreOffice.Save(Content.Text, ".txt", FileName);
+    public void SaveAs2(string FileName, int FileFormat) => LibreOffice.Save(Content.Text, "Document.txt", FileName);
     public void Close(int SaveChanges) { }
 }
 
@@ -59,7 +59,7 @@ internal sealed class ExcelWorkbook(string? source)
     /// <summary>A new workbook has the one sheet; Office counts sheets from 1.</summary>
     public ExcelWorksheets Worksheets => new(sheet);
     public void ExportAsFixedFormat(int Type, string Filename, int Quality, bool IncludeDocProperties, bool IgnorePrintAreas) => LibreOffice.Convert(source!, Filename);
-    public void SaveAs(string Filename, int FileFormat) => LibreOffice.Save(sheet.Cells.Csv(), ".csv", Filename);
+    public void SaveAs(string Filename, int FileFormat) => LibreOffice.Save(sheet.Cells.Csv(), "Sheet1.csv", Filename);
     public void Close(bool SaveChanges) { }
 }
 
@@ -112,7 +112,7 @@ internal sealed class PowerPointPresentation(string? source)
     {
         if (source is not null) { LibreOffice.Convert(source, FileName); return; }
         LibreOffice.Save("<?xml version=\"1.0\" encoding=\"UTF-8\"?><office:document xmlns:office=\"urn:oasis:names:tc:opendocument:xmlns:office:1.0\" xmlns:draw=\"urn:oasis:names:tc:opendocument:xmlns:drawing:1.0\" office:version=\"1.2\" office:mimetype=\"application/vnd.oasis.opendocument.presentation\"><office:body><office:presentation>"
-            + string.Concat(Enumerable.Range(1, Math.Max(1, Slides.Count)).Select(i => $"<draw:page draw:name=\"Slide {i}\"/>")) + "</office:presentation></office:body></office:document>", ".fodp", FileName);
+            + string.Concat(Enumerable.Range(1, Math.Max(1, Slides.Count)).Select(i => $"<draw:page draw:name=\"Slide {i}\"/>")) + "</office:presentation></office:body></office:document>", "Presentation.fodp", FileName);
     }
 
     public void Close() { }
@@ -156,22 +156,26 @@ internal static class LibreOffice
             foreach (var item in new[] { "-env:UserInstallation=" + new Uri(Profile).AbsoluteUri, "--headless", "--convert-to", Path.GetExtension(output).TrimStart('.'), "--outdir", folder, Path.GetFullPath(input) }) start.ArgumentList.Add(item);
             using var process = Process.Start(start)!;
             var errors = process.StandardError.ReadToEndAsync();
-            string said = process.StandardOutput.ReadToEnd() + " " + errors.Result;
+            var said = (process.StandardOutput.ReadToEnd() + "\n" + errors.Result).Split('\n').Select(line => line.Trim()).Where(line => line != "" && !line.StartsWith("Warning:"));
             process.WaitForExit();
             string result = Path.Combine(folder, Path.GetFileNameWithoutExtension(input) + Path.GetExtension(output));
-            // LibreOffice reports a file it cannot read on its output and still exits with 0.
-            if (!File.Exists(result)) throw new IOException("LibreOffice could not convert " + input + ": " + string.Join(" ", said.Split((char[]?)null, StringSplitOptions.RemoveEmptyEntries)));
+            // LibreOffice reports a file it cannot read on its output and still exits with 0. The
+            // reason stays on one line, as the run log needs it.
+            if (!File.Exists(result)) throw new IOException("LibreOffice could not convert " + input + ": " + string.Join(" ", said));
             File.Move(result, output, true);
         }
         finally { Directory.Delete(folder, true); }
     }
 
-    /// <summary>Writes contents as a file of the given plain format, then converts it to output.</summary>
-    public static void Save(string contents, string extension, string output)
+    /// <summary>
+    /// Writes contents as the named plain file, in a folder of its own, then converts it to output.
+    /// The name matters to Calc, which names a CSV file's sheet after it.
+    /// </summary>
+    public static void Save(string contents, string name, string output)
     {
-        string input = Path.Combine(Path.GetTempPath(), Path.GetFileNameWithoutExtension(output) + "-" + Guid.NewGuid().ToString("N") + extension);
-        File.WriteAllText(input, contents);
-        try { Convert(input, output); }
-        finally { File.Delete(input); }
+        string folder = Path.Combine(Path.GetTempPath(), "ElbeTor-new-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(folder);
+        try { File.WriteAllText(Path.Combine(folder, name), contents); Convert(Path.Combine(folder, name), output); }
+        finally { Directory.Delete(folder, true); }
     }
 }
