@@ -55,7 +55,6 @@ internal static class Conversion
                     if (token.IsCancellationRequested) break;
                 }
                 string folder = Path.GetDirectoryName(Path.GetFullPath(job.Destination))!;
-                Directory.CreateDirectory(folder);
                 while (minimumFreeSpace > 0 && freeSpace(folder) < minimumFreeSpace && !token.IsCancellationRequested)
                 {
                     string message = $"Less than {minimumFreeSpace / (1024 * 1024)} MB is free for {folder}. Free some space, then continue.";
@@ -72,6 +71,7 @@ internal static class Conversion
                 bool saved = false;
                 try
                 {
+                    Directory.CreateDirectory(folder);
                     // The marker stays locked while the export runs, which tells CleanupAbandoned
                     // in another run to leave this temporary alone.
                     using (File.Open(temporary + ".owner", FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))

@@ -8,7 +8,7 @@ internal sealed class GlassButton : Button
     protected override void OnPaint(PaintEventArgs e)
     {
         base.OnPaint(e);
-        using var gloss = new SolidBrush(Color.FromArgb(Enabled ? 36 : 12, Color.White));
+        using var gloss = new SolidBrush(Color.FromArgb(30, Color.White));
         e.Graphics.FillRectangle(gloss, 2, 2, Math.Max(0, Width - 4), Math.Max(0, Height / 2 - 2));
     }
 }
