@@ -136,6 +136,18 @@ internal static class SelfTest
             }
             Pass("Trial counts successful exports, ignores skipped and failed files, and blocks the fourth success across runs");
 
+            // Any refusal other than the trial's fails only the file it was asked for, and its log
+            // line must give Failed files that file's path and the reason.
+            var refusedLog = new List<string>();
+            bool refuse = true;
+            Conversion.Run([new Job(trialJobs[0].Source, Path.Combine(trialDirectory, "refused.pdf")), new Job(trialJobs[0].Source, Path.Combine(trialDirectory, "allowed.pdf"))], true, default,
+                refusedLog.Add, (_, _) => { }, (_, target) => File.WriteAllText(target, "%PDF-test"), 0, 0, null, null,
+                () => { if (refuse) { refuse = false; throw new InvalidOperationException("Licence server unavailable"); } });
+            var refused = FailedFilesDialog.Parse(refusedLog);
+            Assert(refused.Count == 1 && refused[0].Path == trialJobs[0].Source && refused[0].Reason == "Licence server unavailable" &&
+                !File.Exists(Path.Combine(trialDirectory, "refused.pdf")) && File.Exists(Path.Combine(trialDirectory, "allowed.pdf")), "Authorization failure");
+            Pass("Authorization failure fails only its file and is listed with its reason");
+
             Totals? totals = null;
             // Fake writes a PDF for bad.pub and then throws, so the partial-file check proves
             // failed exports are removed.
