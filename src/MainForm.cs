@@ -219,22 +219,17 @@ sealed class MainForm : Form
             if (!Updates.IsNewer(manifest, Branding.Version)) { updateStatus.Text = "ElbeTor " + Branding.Version + " is up to date."; return; }
             using (var notice = new UpdateNotice(manifest, Branding.Version)) if (notice.ShowDialog(this) != DialogResult.OK) return;
             updateStatus.Text = "Downloading " + manifest.Version + "…";
-            if (new Uri(manifest.DownloadUrl).AbsolutePath.EndsWith(".exe", StringComparison.OrdinalIgnoreCase))
-            {
-                // The updater insists on the standard file name, so the download gets it, in a folder of its own.
-                string file = Path.Combine(Path.GetTempPath(), "ElbeTor-update-" + Guid.NewGuid().ToString("N"), "ElbeTor.exe");
-                Directory.CreateDirectory(Path.GetDirectoryName(file)!);
-                await Updates.Download(manifest, file, default, updateClient, updatePublicKey);
-                UpdateInstaller.Start(file, manifest.Sha256);
-                Close();
-            }
-            else
-            {
-                string downloads = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads"); Directory.CreateDirectory(downloads);
-                string file = Path.Combine(downloads, Path.GetFileName(new Uri(manifest.DownloadUrl).AbsolutePath));
-                await Updates.Download(manifest, file, default, updateClient, updatePublicKey);
-                updateStatus.Text = "The update was saved to " + file;
-            }
+            string name = Path.GetFileName(new Uri(manifest.DownloadUrl).AbsolutePath);
+            bool executable = name.EndsWith(".exe", StringComparison.OrdinalIgnoreCase);
+            // The updater insists on the standard file name, so an executable gets it, in a new
+            // temporary folder of its own; a ZIP goes to the user's Downloads folder.
+            string folder = executable ? Path.Combine(Path.GetTempPath(), "ElbeTor-update-" + Guid.NewGuid().ToString("N")) : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Downloads");
+            Directory.CreateDirectory(folder);
+            string file = Path.Combine(folder, executable ? "ElbeTor.exe" : name);
+            await Updates.Download(manifest, file, default, updateClient, updatePublicKey);
+            if (!executable) { updateStatus.Text = "The update was saved to " + file; return; }
+            UpdateInstaller.Start(file, manifest.Sha256);
+            Close();
         }
         catch (Exception ex) { if (!quiet) updateStatus.Text = ex.Message; }
         finally { check.Enabled = true; }
