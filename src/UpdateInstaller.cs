@@ -35,6 +35,9 @@ internal static class UpdateInstaller
             if(updater.HasExited)throw new IOException("Updater could not prepare. The current program remains installed.");
             Thread.Sleep(100);
         }
+        // A late updater would still signal ready and overwrite the program once the user closes
+        // it, so it is stopped before the failure is reported.
+        try{updater.Kill();}catch(InvalidOperationException){}
         throw new IOException("Updater did not become ready. The current program remains open.");
     }
 
