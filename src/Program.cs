@@ -24,7 +24,7 @@ static class Program
             // The sample holds four lines. The SKIPPED line must be dropped, and the authorization
             // line must yield the bare path, so exactly three failures are expected, with Bob's
             // path second.
-            if (failures.Count != 3 || failures[1].Item1 != @"C:\Bob\old.pub") throw new Exception("Failed-file parsing test failed");
+            if (failures.Count != 3 || failures[1].Path != @"C:\Bob\old.pub") throw new Exception("Failed-file parsing test failed");
             File.WriteAllText(Path.Combine(AppContext.BaseDirectory, "failed-files-test.txt"), "PASS Office/Recovery log parsing, UNC path, authorization failure and skip filtering");
             using var form = new MainForm(false, null, null);
             form.StartPosition = FormStartPosition.Manual;
@@ -65,11 +65,11 @@ static class Program
             using var noticeImage = new Bitmap(notice.Width, notice.Height);
             notice.DrawToBitmap(noticeImage, new Rectangle(0, 0, notice.Width, notice.Height));
             noticeImage.Save(Path.Combine(AppContext.BaseDirectory, "update-popup-preview.png"));
-            using var inlineFolders = new FolderListDialog(new List<FolderPair> { new FolderPair(@"U:\Employees\Jane", @"U:\Employees\Jane\PDFs"), new FolderPair(@"U:\Employees\Mike", @"U:\Employees\Mike\PDFs") });
-            inlineFolders.StartPosition = FormStartPosition.Manual; inlineFolders.Location = new Point(-32000, -32000); inlineFolders.Show(); Application.DoEvents();
-            using var inlineImage = new Bitmap(inlineFolders.Width, inlineFolders.Height);
-            inlineFolders.DrawToBitmap(inlineImage, new Rectangle(0, 0, inlineFolders.Width, inlineFolders.Height));
-            inlineImage.Save(Path.Combine(AppContext.BaseDirectory, "folder-list-preview.png"));
+            using var folderList = new FolderListDialog(new List<FolderPair> { new FolderPair(@"U:\Employees\Jane", @"U:\Employees\Jane\PDFs"), new FolderPair(@"U:\Employees\Mike", @"U:\Employees\Mike\PDFs") });
+            folderList.StartPosition = FormStartPosition.Manual; folderList.Location = new Point(-32000, -32000); folderList.Show(); Application.DoEvents();
+            using var folderListImage = new Bitmap(folderList.Width, folderList.Height);
+            folderList.DrawToBitmap(folderListImage, new Rectangle(0, 0, folderList.Width, folderList.Height));
+            folderListImage.Save(Path.Combine(AppContext.BaseDirectory, "folder-list-preview.png"));
             using var finish = new FinishDialog();
             finish.StartPosition = FormStartPosition.Manual; finish.Location = new Point(-32000, -32000); finish.Show(); Application.DoEvents();
             using var finishImage = new Bitmap(finish.Width, finish.Height);
