@@ -37,12 +37,7 @@ static class Program
             Application.DoEvents();
             form.PerformLayout();
             using var image = new Bitmap(form.Width, form.Height);
-            var preview = form.ClientRectangle;
-            // Widens the rectangle from the client area to the whole window so borders and caption
-            // are captured too.
-            preview.Width = form.Width;
-            preview.Height = form.Height;
-            form.DrawToBitmap(image, preview);
+            form.DrawToBitmap(image, new Rectangle(0, 0, form.Width, form.Height));
             image.Save(Path.Combine(AppContext.BaseDirectory, "ui-preview.png"));
             var checkBoxes = form.AllControls().OfType<ReadableCheckBox>().ToList();
             // Disabled only for the second capture. They are re-enabled before the tab captures so
