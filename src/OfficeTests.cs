@@ -12,13 +12,13 @@ internal static class OfficeTests
         {
             string ext = f == OfficeFormats.Word ? ".docx" : f == OfficeFormats.Excel ? ".xlsx" : ".pptx";
             string input = Path.Combine(dir, "sample" + ext);
-            dynamic? app = null, doc = null, item = null, part = null, text = null, range = null;
+            dynamic? app = null, documents = null, document = null, part = null, text = null, range = null;
             try
             {
                 app = Activator.CreateInstance(Type.GetTypeFromProgID(OfficeExport.ProgId(f))!);
-                if (f == OfficeFormats.Word) { doc = app!.Documents; item = doc.Add(); text = item.Content; text.Text = "ElbeTor conversion test"; item.SaveAs2(input, 16); }
-                else if (f == OfficeFormats.Excel) { app!.DisplayAlerts = false; doc = app.Workbooks; item = doc.Add(); part = item.Worksheets[1]; range = part.Cells[1,1]; range.Value2 = "ElbeTor conversion test"; item.SaveAs(input, 51); }
-                else { doc = app!.Presentations; item = doc.Add(0); part = item.Slides; range = part.Add(1, 12); item.SaveAs(input, 24); }
+                if (f == OfficeFormats.Word) { documents = app!.Documents; document = documents.Add(); text = document.Content; text.Text = "ElbeTor conversion test"; document.SaveAs2(input, 16); }
+                else if (f == OfficeFormats.Excel) { app!.DisplayAlerts = false; documents = app.Workbooks; document = documents.Add(); part = document.Worksheets[1]; range = part.Cells[1,1]; range.Value2 = "ElbeTor conversion test"; document.SaveAs(input, 51); }
+                else { documents = app!.Presentations; document = documents.Add(0); part = document.Slides; range = part.Add(1, 12); document.SaveAs(input, 24); }
             }
             finally
             {
@@ -27,16 +27,16 @@ internal static class OfficeTests
                 if (range != null) Marshal.FinalReleaseComObject(range);
                 if (text != null) Marshal.FinalReleaseComObject(text);
                 if (part != null) Marshal.FinalReleaseComObject(part);
-                if (item != null)
+                if (document != null)
                 {
                     // Each suite closes without saving because the sample was already written to
                     // disk by SaveAs.
-                    if (f == OfficeFormats.Word) item.Close(0);
-                    else if (f == OfficeFormats.Excel) item.Close(false);
-                    else item.Close();
-                    Marshal.FinalReleaseComObject(item);
+                    if (f == OfficeFormats.Word) document.Close(0);
+                    else if (f == OfficeFormats.Excel) document.Close(false);
+                    else document.Close();
+                    Marshal.FinalReleaseComObject(document);
                 }
-                if (doc != null) Marshal.FinalReleaseComObject(doc);
+                if (documents != null) Marshal.FinalReleaseComObject(documents);
                 if (app != null) { app.Quit(); Marshal.FinalReleaseComObject(app); }
             }
             // PowerPoint can keep running briefly after Quit, so this waits up to about three
