@@ -34,11 +34,11 @@ internal static class FolderQueue
     }
     public static bool Inside(string child, string parent)
     {
-        var a = Path.TrimEndingDirectorySeparator(Path.GetFullPath(parent)); var prefix = Path.EndsInDirectorySeparator(a) ? a : a + Path.DirectorySeparatorChar;
-        var c = Path.TrimEndingDirectorySeparator(Path.GetFullPath(child));
+        var parentPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(parent)); var prefix = Path.EndsInDirectorySeparator(parentPath) ? parentPath : parentPath + Path.DirectorySeparatorChar;
+        var childPath = Path.TrimEndingDirectorySeparator(Path.GetFullPath(child));
         // The exact-match test excludes the folder itself, so Inside only reports strict
         // descendants. The separator on the prefix stops C:\Data2 from counting as inside C:\Data.
-        return !c.Equals(a, StringComparison.OrdinalIgnoreCase) && Path.GetFullPath(child).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
+        return !childPath.Equals(parentPath, StringComparison.OrdinalIgnoreCase) && Path.GetFullPath(child).StartsWith(prefix, StringComparison.OrdinalIgnoreCase);
     }
     public static List<FolderPair> Normalize(IEnumerable<FolderPair> folders)
     {
