@@ -7,7 +7,7 @@ namespace PublisherToPDF;
 sealed class MainForm : Form
 {
     static readonly Color Back = Color.FromArgb(7, 21, 34), Fore = Color.FromArgb(237, 248, 255), Field = Color.FromArgb(18, 36, 52), Accent = Color.FromArgb(57, 204, 255);
-    static readonly string Settings = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PublisherToPDF");
+    static readonly string Logs = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PublisherToPDF", "Logs");
     readonly bool checkForUpdates;
     readonly HttpClient? updateClient;
     readonly string? updatePublicKey;
@@ -114,7 +114,7 @@ sealed class MainForm : Form
         var save = Push("Save");
         save.Click += (_, _) =>
         {
-            try { Updates.Https(address.Text.Trim()); Directory.CreateDirectory(Path.GetDirectoryName(Updates.SettingsPath)!); File.WriteAllText(Updates.SettingsPath, address.Text.Trim()); updateStatus.Text = "The update address is saved."; }
+            try { Updates.Https(address.Text.Trim()); FolderQueue.Write(Updates.SettingsPath, address.Text.Trim()); updateStatus.Text = "The update address is saved."; }
             catch (Exception ex) when (ex is InvalidOperationException or IOException or UnauthorizedAccessException) { updateStatus.Text = ex.Message; }
         };
         check.Click += async (_, _) => await CheckForUpdates(false);
@@ -149,9 +149,9 @@ sealed class MainForm : Form
         bool listed = useList.Checked; var folders = folderList;
         if (!listed && (options.Source == "" || options.Destination == "")) { MessageBox.Show(this, "Choose a source folder and a PDF folder first.", "Start"); return; }
         int batch = (int)batchSize.Value; long minimum = (long)minimumSpace.Value * 1024 * 1024;
-        var logs = Path.Combine(Settings, "Logs"); Directory.CreateDirectory(logs);
+        Directory.CreateDirectory(Logs);
         // AutoFlush keeps the run log complete up to any line, however the run ends.
-        using var runLog = new StreamWriter(Path.Combine(logs, $"convert-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.log")) { AutoFlush = true };
+        using var runLog = new StreamWriter(Path.Combine(Logs, $"convert-{DateTime.Now:yyyyMMdd-HHmmss}-{Guid.NewGuid():N}.log")) { AutoFlush = true };
         void Log(string line)
         {
             line = DateTime.UtcNow.ToString("yyyy-MM-dd HH:mm:ss") + "Z " + line;
@@ -201,7 +201,7 @@ sealed class MainForm : Form
     /// <summary>Lists the failures of the newest run log, the one the last run wrote.</summary>
     void ShowFailures()
     {
-        var logs = new DirectoryInfo(Path.Combine(Settings, "Logs"));
+        var logs = new DirectoryInfo(Logs);
         var last = logs.Exists ? logs.GetFiles("convert-*.log").OrderBy(f => f.LastWriteTimeUtc).LastOrDefault() : null;
         var failures = last is null ? [] : FailedFilesDialog.Parse(File.ReadLines(last.FullName));
         if (failures.Count == 0) { MessageBox.Show(this, "No file failed in the last run.", "Failed files"); return; }
@@ -236,8 +236,8 @@ sealed class MainForm : Form
     }
 
     static TabPage Page(string text) => new(text) { BackColor = Back, ForeColor = Fore, Padding = new Padding(6) };
-    static TextBox Box(int lines = -1) => lines < 0 ? new() { Dock = DockStyle.Fill, BackColor = Field, ForeColor = Fore }
-        : new() { Dock = DockStyle.Fill, Multiline = true, Height = lines, ScrollBars = ScrollBars.Vertical, ReadOnly = lines == 0, BackColor = Field, ForeColor = Fore };
+    static TextBox Box(int height = -1) => height < 0 ? new() { Dock = DockStyle.Fill, BackColor = Field, ForeColor = Fore }
+        : new() { Dock = DockStyle.Fill, Multiline = true, Height = height, ScrollBars = ScrollBars.Vertical, ReadOnly = height == 0, BackColor = Field, ForeColor = Fore };
     static ReadableCheckBox Tick(string text, bool on, OfficeFormats format = OfficeFormats.None) => new() { Text = text, Checked = on, AutoSize = true, Tag = format, ForeColor = Color.FromArgb(202, 222, 234) };
     static NumericUpDown Number(int maximum) => new() { Maximum = maximum, Width = 90, BackColor = Field, ForeColor = Fore };
     static GlassButton Push(string text, bool main = false) => new() { Text = text, AutoSize = true, FlatStyle = FlatStyle.Flat, Padding = new Padding(10, 3, 10, 3), BackColor = main ? Accent : Color.FromArgb(31, 48, 64), ForeColor = main ? Color.FromArgb(7, 18, 31) : Color.White };
